@@ -329,7 +329,7 @@ namespace UrlConf
 
 			if (cmdStart == 0) return false;
 
-			int beg = Environment.CommandLine.IndexOf(" -- ");
+			int beg = Environment.CommandLine.IndexOf(" -- ", Environment.CommandLine.IndexOf(args[0]) + args[0].Length);
 			if (beg < 0) return false;
 			string cmdLine = Environment.CommandLine.Substring(beg + 4);
 

@@ -52,7 +52,7 @@ namespace UrlConf
 				file = command.Substring(0, end).TrimStart(whitespace).Replace("\"", ""); ;
 			}
 
-			if (end >= command.Length)
+			if (end >= command.Length && !File.Exists(file))
 			{
 				end = first;
 				file = command.Substring(0, end).TrimStart(whitespace).Replace("\"", "");

@@ -38,6 +38,7 @@ namespace UrlConf.Tests
 		{
 			Assert.Equal("PuTTY.exe -P 2222 host.example bob ssh /a?b=1 $", RunUrlConf("ssh://bob@host.example:2222/a?b=1 port=22 -- PuTTY/PuTTY.exe -P $p $h $u $s $q $$"));
 			Assert.Equal("PuTTY.exe -P 22 host.example", RunUrlConf("ssh://host.example port=22 -- PuTTY/PuTTY.exe -P $p $h"));
+			Assert.Equal("PuTTY.exe -P 22 host.example /a%20--%20b", RunUrlConf("\"ssh://host.example/a -- b\" port=22 -- PuTTY/PuTTY.exe -P $p $h $q"));
 		}
 
 		[Fact]
@@ -145,6 +146,7 @@ namespace UrlConf.Tests
 
 			Assert.Equal(new string[] { "/opt/My Programs/foo", "-h $h" }, UrlProtocolHandlerConfig.SplitCommand("\"/opt/My Programs/foo\" -h $h"));
 			Assert.Equal(new string[] { program, "-h $h" }, UrlProtocolHandlerConfig.SplitCommand(program + " -h $h"));
+			Assert.Equal(new string[] { program, "" }, UrlProtocolHandlerConfig.SplitCommand(program));
 			Assert.Equal(new string[] { "/opt/foo", "" }, UrlProtocolHandlerConfig.SplitCommand("/opt/foo"));
 		}
 
