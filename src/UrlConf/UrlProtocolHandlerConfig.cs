@@ -49,7 +49,7 @@ namespace UrlConf
 
 				end = SkipComponent(command, end);
 
-				file = command.Substring(0, end).TrimStart(whitespace).Replace("\"", ""); ;
+				file = command.Substring(0, end).TrimStart(whitespace).Replace("\"", "");
 			}
 
 			if (end >= command.Length && !File.Exists(file))
@@ -103,7 +103,7 @@ namespace UrlConf
 		public static string GetComment(string protocol)
 		{
 			RegistryKey key = Registry.ClassesRoot.OpenSubKey(protocol);
-			if (key != null && key != null)
+			if (key != null)
 			{
 				return key.GetValue("", "").ToString();
 			}
