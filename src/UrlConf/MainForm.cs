@@ -354,10 +354,9 @@ namespace UrlConf
 				string cmd = cmdLine.Substring(0, cmdEnd);
 				if (cmd.StartsWith("\"")) cmd = cmd.Remove(0, 1);
 				if (cmd.EndsWith("\"")) cmd = cmd.Remove(cmd.Length - 1, 1);
-				string args2 = cmdLine.Substring(cmdEnd + 1);
-				string args3 = SubstituteSpecials(uri, args2, defaultPort);
+				string parameters = cmdLine.Substring(cmdEnd + 1);
 
-				Process.Start(cmd, args3);
+				Process.Start(cmd, SubstituteSpecials(uri, parameters, defaultPort));
 			}
 
 			return true;
