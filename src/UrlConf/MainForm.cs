@@ -147,7 +147,7 @@ namespace UrlConf
 			this.menuItem8.Enabled = false;
 			this.menuItem8.Index = 1;
 			this.menuItem8.Text = "Change...";
-			this.menuItem8.Click += new System.EventHandler(this.editToolStripMenuItem_Click);
+			this.menuItem8.Click += new System.EventHandler(this.changeMenuItem_Click);
 			// 
 			// menuItem9
 			// 
@@ -155,20 +155,20 @@ namespace UrlConf
 			this.menuItem9.Index = 2;
 			this.menuItem9.Shortcut = System.Windows.Forms.Shortcut.Del;
 			this.menuItem9.Text = "Delete";
-			this.menuItem9.Click += new System.EventHandler(this.deleteToolStripMenuItem_Click);
+			this.menuItem9.Click += new System.EventHandler(this.deleteMenuItem_Click);
 			// 
 			// menuItem4
 			// 
 			this.menuItem4.Index = 0;
 			this.menuItem4.Text = "New...";
-			this.menuItem4.Click += new System.EventHandler(this.newToolStripMenuItem_Click);
+			this.menuItem4.Click += new System.EventHandler(this.newMenuItem_Click);
 			// 
 			// menuItem5
 			// 
 			this.menuItem5.Enabled = false;
 			this.menuItem5.Index = 1;
 			this.menuItem5.Text = "Change...";
-			this.menuItem5.Click += new System.EventHandler(this.editToolStripMenuItem_Click);
+			this.menuItem5.Click += new System.EventHandler(this.changeMenuItem_Click);
 			// 
 			// menuItem6
 			// 
@@ -176,7 +176,7 @@ namespace UrlConf
 			this.menuItem6.Index = 2;
 			this.menuItem6.Shortcut = System.Windows.Forms.Shortcut.Del;
 			this.menuItem6.Text = "Delete";
-			this.menuItem6.Click += new System.EventHandler(this.deleteToolStripMenuItem_Click);
+			this.menuItem6.Click += new System.EventHandler(this.deleteMenuItem_Click);
 			// 
 			// menuItem13
 			// 
@@ -194,7 +194,7 @@ namespace UrlConf
 			// 
 			this.menuItem2.Index = 0;
 			this.menuItem2.Text = "Exit";
-			this.menuItem2.Click += new System.EventHandler(this.exitToolStripMenuItem_Click);
+			this.menuItem2.Click += new System.EventHandler(this.exitMenuItem_Click);
 			// 
 			// menuItem3
 			// 
@@ -220,7 +220,7 @@ namespace UrlConf
 			// 
 			this.menuItem7.Index = 0;
 			this.menuItem7.Text = "New...";
-			this.menuItem7.Click += new System.EventHandler(this.newToolStripMenuItem_Click);
+			this.menuItem7.Click += new System.EventHandler(this.newMenuItem_Click);
 			// 
 			// listView1
 			// 
@@ -237,7 +237,7 @@ namespace UrlConf
 			this.listView1.Sorting = System.Windows.Forms.SortOrder.Ascending;
 			this.listView1.TabIndex = 0;
 			this.listView1.View = System.Windows.Forms.View.Details;
-			this.listView1.DoubleClick += new System.EventHandler(this.editToolStripMenuItem_Click);
+			this.listView1.DoubleClick += new System.EventHandler(this.changeMenuItem_Click);
 			this.listView1.SelectedIndexChanged += new System.EventHandler(this.EnableEditMenuItems);
 			// 
 			// tabControl1
@@ -418,7 +418,7 @@ namespace UrlConf
 			return ret.ToString();
 		}
 
-		private void editToolStripMenuItem_Click(object sender, System.EventArgs e)
+		private void changeMenuItem_Click(object sender, System.EventArgs e)
 		{
 			string protocol = listView1.SelectedItems[0].SubItems[0].Text;
 			Form2 form = new Form2(protocol);
@@ -431,7 +431,7 @@ namespace UrlConf
 			}
 		}
 
-		private void newToolStripMenuItem_Click(object sender, System.EventArgs e)
+		private void newMenuItem_Click(object sender, System.EventArgs e)
 		{
 			Form2 form = new Form2();
 			form.ShowDialog();
@@ -442,7 +442,7 @@ namespace UrlConf
 			}
 		}
 
-		private void deleteToolStripMenuItem_Click(object sender, System.EventArgs e)
+		private void deleteMenuItem_Click(object sender, System.EventArgs e)
 		{
 			string protocol = listView1.SelectedItems[0].SubItems[0].Text;
 
@@ -473,7 +473,7 @@ namespace UrlConf
 			}
 		}
 
-		private void exitToolStripMenuItem_Click(object sender, System.EventArgs e)
+		private void exitMenuItem_Click(object sender, System.EventArgs e)
 		{
 			Application.Exit();
 		}
